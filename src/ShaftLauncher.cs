@@ -188,7 +188,7 @@ public class ShaftLauncher : Form
 
         padButton = new Button();
         padButton.Text = "CONTROLLER";
-        padButton.Bounds = new Rectangle(560, 64, 130, 22);
+        padButton.Bounds = new Rectangle(30, 65, 130, 22);
         padButton.FlatStyle = FlatStyle.Flat;
         padButton.BackColor = Color.FromArgb(30, 44, 34);
         padButton.ForeColor = Color.FromArgb(140, 240, 150);
@@ -204,7 +204,7 @@ public class ShaftLauncher : Form
 
         customPad = new CheckBox();
         customPad.Text = "Use custom mapping";
-        customPad.Bounds = new Rectangle(560, 88, 180, 20);
+        customPad.Bounds = new Rectangle(290, 128, 180, 20);
         customPad.ForeColor = Color.Gainsboro;
         customPad.Font = new Font("Segoe UI", 8.5f);
         customPad.Checked = ReadSetting("shaft_custom_pad", "true") == "true";
@@ -214,7 +214,7 @@ public class ShaftLauncher : Form
         bottom.Controls.Add(customPad);
 
         padLabel = new Label();
-        padLabel.Bounds = new Rectangle(300, 92, 320, 20);
+        padLabel.Bounds = new Rectangle(550, 128, 320, 20);
         padLabel.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
         padLabel.TextAlign = ContentAlignment.MiddleRight;
         bottom.Controls.Add(padLabel);
