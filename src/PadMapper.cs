@@ -243,8 +243,9 @@ public class PadMapper {
             // An input missing from Map acts as "None".
             string action = cfg.Map.ContainsKey(input) ? cfg.Map[input] : "None";
             if (action == OPEN_SETTINGS) {
-                // Open the settings dialog on press, releasing everything held first.
-                if (pressed && OpenSettingsRequested != null) { ReleaseAll(); OpenSettingsRequested(); }
+                // Open the settings dialog on press, releasing everything held first. The button
+                // itself stays down, so that holding it raises the event once.
+                if (pressed && OpenSettingsRequested != null) { ReleaseAll(); down[input] = true; OpenSettingsRequested(); }
             }
             else Fire(action, pressed);
         }
