@@ -429,7 +429,7 @@ public class ShaftLauncher : Form
         {
             mapper = new PadMapper(padCfg, (uint)game.Id);
             mapper.OpenSettingsRequested += delegate {
-                try { this.Invoke((MethodInvoker)delegate { ShowOverlay(); }); }
+                try { this.BeginInvoke((MethodInvoker)delegate { ShowOverlay(); }); }
                 catch { }
             };
             new Thread(mapper.Run) { IsBackground = true }.Start();
