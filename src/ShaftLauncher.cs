@@ -501,7 +501,7 @@ public class ShaftLauncher : Form
             using (WebClient wc = new WebClient())
             {
                 wc.Headers.Add("User-Agent", "TheShaftLauncher");
-                string json = wc.DownloadString(MANIFEST_URL);
+                string json = wc.DownloadString(ReadSetting("shaft_update_url", MANIFEST_URL));
                 remoteVersion = Field(json, "version");
                 remoteUrl = Field(json, "url");
             }
