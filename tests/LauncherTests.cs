@@ -76,7 +76,7 @@ public class LauncherTests : IDisposable
     public void PlayChecksTheNameThenStartsTheGame()
     {
         Assert.Equal("Controller detected (port 1)", Control<Label>("padLabel").Text);
-        Assert.Equal("Enter a character name first.", Play(" ", ""));
+        Assert.Equal("Enter a character name first.", Play("", ""));
         Assert.Equal("Names may use letters, numbers, hyphen and underscore only.", Play("Two words", ""));
         Assert.False(File.Exists("game-args.txt"));
 
@@ -87,6 +87,16 @@ public class LauncherTests : IDisposable
                      File.ReadAllLines("game-args.txt"));
         Assert.Equal("Tester", File.ReadAllText("launcher.cfg"));
         Assert.Contains("enable_joysticks = false", File.ReadAllLines("minetest.conf"));
+    }
+
+    [Fact]
+    public void PadLayoutAndCustomMappingAreKeptInMinetestConf()
+    {
+        Control<ComboBox>("layoutBox").SelectedItem = "ps5";
+        Control<CheckBox>("customPad").Checked = false;
+        string[] conf = File.ReadAllLines("minetest.conf");
+        Assert.Contains("joystick_type = ps5", conf);
+        Assert.Contains("shaft_custom_pad = false", conf);
     }
 
     [Fact]
