@@ -228,6 +228,8 @@ public class PadMapper {
     }
 
     void Apply(XINPUT_GAMEPAD pad) {
+        // A menu-mode click still held when menu mode ends is released before game input goes out.
+        if (uiClickDown) { uiClickDown = false; SendMouse(MOUSEEVENTF_LEFTUP, 0, 0, 0); }
         for (int i = 0; i < INPUTS.Length; i++) {
             string input = INPUTS[i];
             bool pressed;
