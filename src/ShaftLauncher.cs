@@ -545,6 +545,7 @@ public class ShaftLauncher : Form
         };
         wc.DownloadFileCompleted += delegate(object s, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            wc.Dispose();
             try { this.Invoke((MethodInvoker)delegate
             {
                 if (e.Error != null)
